@@ -172,7 +172,7 @@ namespace CalnoMex.Shell
                 case "beta":
                     return EnvironmentVariables.BetaServiceUrl;
                 case "prod":
-                    return EnvironmentVariables.ProdServiceUrl;
+                    return Environment.GetEnvironmentVariable("CALNOMEX_SERVICE_URL") ?? EnvironmentVariables.ProdServiceUrl;
                 default:
                     return EnvironmentVariables.DevServiceUrl;
             }
@@ -189,7 +189,7 @@ namespace CalnoMex.Shell
                 case "beta":
                     return EnvironmentVariables.BetaAuthenServiceUrl;
                 case "prod":
-                    return EnvironmentVariables.ProdAuthenServiceUrl;
+                    return Environment.GetEnvironmentVariable("CALNOMEX_IDENTITY_URL") ?? EnvironmentVariables.ProdAuthenServiceUrl;
                 default:
                     return EnvironmentVariables.DevAuthenServiceUrl;
             }
@@ -506,7 +506,7 @@ namespace CalnoMex.Shell
                         uploadingResult.Files.Add(new UploadingFileInfo
                         {
                             Path = fileInfo.FullName,
-                            UploadFolderPath = Path.Combine(new DirectoryInfo(fileOrFolder).Name, Path.GetDirectoryName(fileInfo.FullName).Replace(fileOrFolder, "")),
+                            UploadFolderPath = Path.Combine(new DirectoryInfo(fileOrFolder).Name, Path.GetDirectoryName(fileInfo.FullName).Replace(fileOrFolder, "").TrimStart('/', '\\')),
                             UploadFileName = fileInfo.Name,
                             Size = fileInfo.Length
                         });

@@ -38,18 +38,19 @@ namespace CalnoMex.Shell.ApiService
             var accessTokenKey = ShellHelper.GenerateLocalKey(Constants.ACCESS_TOKEN);
             var settings = new RefitSettings()
             {
-                AuthorizationHeaderValueGetter = () =>
+                ContentSerializer = new NewtonsoftJsonContentSerializer(),
+                AuthorizationHeaderValueGetter = (request, cancellationToken) =>
                 {
                     // The token is read at send time, so a token saved by a refresh is used by the
                     // next request built from these settings.
-                    return Task.FromResult(LocalDeviceService.AppVariables[accessTokenKey].ToString());
+                    return new ValueTask<string>(LocalDeviceService.AppVariables[accessTokenKey].ToString());
                 }
             };
 
             var isExistToken = LocalDeviceService.AppVariables.ContainsKey(accessTokenKey);
             if (!isAuthencatedApi || !isExistToken)
             {
-                return RestService.For<T>(url);
+                return RestService.For<T>(url, new RefitSettings(new NewtonsoftJsonContentSerializer()));
             }
             return RestService.For<T>(url, settings);
         }

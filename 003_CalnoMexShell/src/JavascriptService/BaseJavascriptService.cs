@@ -2,7 +2,6 @@ using Ninject;
 using CalnoMex.Shell;
 using BelnoTra.Hybrid;
 using BelnoTra.Hybrid.Essentials;
-using BelnoTra.Hybrid.Exceptions;
 using System;
 using System.Threading.Tasks;
 

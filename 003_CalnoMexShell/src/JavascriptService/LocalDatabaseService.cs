@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using CalnoMex.Shell;
-using BelnoTra.Hybrid.Exceptions;
 
 namespace CalnoMex.Shell.JavascriptService
 {
@@ -176,7 +175,7 @@ namespace CalnoMex.Shell.JavascriptService
             {
                 if (ImplementationKernel.Kernel.Get<ILocalDatabase>().HasConnection())
                 {
-                    return ReturnResult(ImplementationKernel.Kernel.Get<ILocalDatabase>().ExecuteScalar(query));
+                    return ReturnResult<object>(ImplementationKernel.Kernel.Get<ILocalDatabase>().ExecuteScalar(query));
                 }
 
                 throw new Exception("Database connection does not exists!");

@@ -4,13 +4,8 @@ using CalnoMex.Shell.ApiService;
 using CalnoMex.Shell.Model;
 using BelnoTra.Hybrid;
 using BelnoTra.Hybrid.Bridge;
-using BelnoTra.Hybrid.Components.Form;
 using BelnoTra.Hybrid.Enums;
 using BelnoTra.Hybrid.Essentials;
-using BelnoTra.Hybrid.Extensions;
-using BelnoTra.Hybrid.GraphicComponents.Form;
-using BelnoTra.Hybrid.PageConfiguration;
-using BelnoTra.Hybrid.PageConfiguration.Form;
 using BelnoTra.Hybrid.Utilities;
 using Newtonsoft.Json.Converters;
 using Ninject;
@@ -24,9 +19,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
-using static BelnoTra.Hybrid.Essentials.BaseViewEngine;
 using System.Threading;
-using BelnoTra.Hybrid.PageConfiguration.List;
 
 namespace CalnoMex.Shell.JavascriptService
 {

@@ -1087,6 +1087,38 @@ namespace CalnoMex.Android {
             }
         }
         
+        public partial class Id {
+            
+            // aapt resource value: 0x7f080000
+            public const int aWebView = 2131230720;
+            
+            // aapt resource value: 0x7f080001
+            public const int frOffLine = 2131230721;
+            
+            static Id() {
+                global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+            }
+            
+            private Id() {
+            }
+        }
+        
+        public partial class Layout {
+            
+            // aapt resource value: 0x7f0b0000
+            public const int activity_main = 2131427328;
+            
+            // aapt resource value: 0x7f0b0001
+            public const int SplashScreenLayout = 2131427329;
+            
+            static Layout() {
+                global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+            }
+            
+            private Layout() {
+            }
+        }
+        
         public class Xml {
             
             // aapt resource value: 0x7f110000

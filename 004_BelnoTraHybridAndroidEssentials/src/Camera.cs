@@ -1,6 +1,5 @@
 using BelnoTra.Hybrid;
 using BelnoTra.Hybrid.Essentials;
-using BelnoTra.Hybrid.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -3,7 +3,6 @@ using Android.Content;
 using Android.Net;
 using BelnoTra.Hybrid;
 using BelnoTra.Hybrid.Essentials;
-using BelnoTra.Hybrid.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -9,7 +9,6 @@ using Java.Util;
 using BelnoTra.Hybrid;
 using BelnoTra.Hybrid.Enums;
 using BelnoTra.Hybrid.Essentials;
-using BelnoTra.Hybrid.Utils;
 using Plugin.DeviceInfo;
 using System;
 using System.IO;

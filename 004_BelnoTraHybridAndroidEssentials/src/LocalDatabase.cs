@@ -132,9 +132,7 @@ namespace BelnoTra.Hybrid.Android.Essentials
                                 expObject[colName] = SQLite.SQLite3.ColumnString(stmt, i);
                                 break;
                             case SQLite.SQLite3.ColType.Integer:
-                                // ColumnInt reads 32 bits, so integers outside the int range do
-                                // not come back intact.
-                                expObject[colName] = SQLite.SQLite3.ColumnInt(stmt, i);
+                                expObject[colName] = SQLite.SQLite3.ColumnInt64(stmt, i);
                                 break;
                             case SQLite.SQLite3.ColType.Float:
                                 expObject[colName] = SQLite.SQLite3.ColumnDouble(stmt, i);
@@ -196,7 +194,7 @@ namespace BelnoTra.Hybrid.Android.Essentials
                                 expObject[colName] = SQLite.SQLite3.ColumnString(stmt, i);
                                 break;
                             case SQLite.SQLite3.ColType.Integer:
-                                expObject[colName] = SQLite.SQLite3.ColumnInt(stmt, i);
+                                expObject[colName] = SQLite.SQLite3.ColumnInt64(stmt, i);
                                 break;
                             case SQLite.SQLite3.ColType.Float:
                                 expObject[colName] = SQLite.SQLite3.ColumnDouble(stmt, i);

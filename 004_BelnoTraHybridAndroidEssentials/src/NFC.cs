@@ -1,6 +1,5 @@
 using BelnoTra.Hybrid;
 using BelnoTra.Hybrid.Essentials;
-using BelnoTra.Hybrid.Utils;
 using Plugin.NFC;
 
 namespace BelnoTra.Hybrid.Android.Essentials

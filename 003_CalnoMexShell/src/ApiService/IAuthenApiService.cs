@@ -19,9 +19,11 @@ namespace CalnoMex.Shell.ApiService
         /// The user's password, encrypted with EnvironmentVariables.CryptoKey.
         /// </summary>
         [Get("/connect/refresh-credential")]
+        [Headers("Authorization: Bearer")]
         Task<string> GetRefreshCredentialsAsync();
 
         [Get("/connect/userinfo")]
+        [Headers("Authorization: Bearer")]
         Task<object> GetUserInfoAsync();
     }
 }

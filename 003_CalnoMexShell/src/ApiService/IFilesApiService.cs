@@ -7,6 +7,7 @@ namespace CalnoMex.Shell.ApiService
     /// <summary>
     /// Files kept by the server under storage identifiers ("storage id/relative path").
     /// </summary>
+    [Headers("Authorization: Bearer")]
     public interface IFilesApiService
     {
         [Get("/files/download")]

@@ -3,6 +3,7 @@ using Refit;
 
 namespace CalnoMex.Shell.ApiService
 {
+    [Headers("Authorization: Bearer")]
     public interface ILicenseApiService
     {
         [Post("/license/change")]

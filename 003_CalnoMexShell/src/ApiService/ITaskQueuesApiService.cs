@@ -5,6 +5,7 @@ using Refit;
 
 namespace CalnoMex.Shell.ApiService
 {
+    [Headers("Authorization: Bearer")]
     public interface ITaskQueuesApiService
     {
         [Delete("/task-queues/{taskQueueId}/storage")]

@@ -8,6 +8,29 @@ namespace CalnoMex.Android {
         
         public partial class Styleable {
             
+            public static int[] ActionBar, ActionBarLayout, ActionMenuItemView, ActionMenuView, ActionMode, ActivityChooserView,
+                AlertDialog, AnimatedStateListDrawableCompat, AnimatedStateListDrawableItem,
+                AnimatedStateListDrawableTransition, AppBarLayout, AppBarLayoutStates, AppBarLayout_Layout,
+                AppCompatImageView, AppCompatSeekBar, AppCompatTextHelper, AppCompatTextView, AppCompatTheme,
+                Badge, BottomAppBar, BottomNavigationView, BottomSheetBehavior_Layout, ButtonBarLayout,
+                CardView, Chip, ChipGroup, CollapsingToolbarLayout, CollapsingToolbarLayout_Layout,
+                ColorStateListItem, CompoundButton, CoordinatorLayout, CoordinatorLayout_Layout,
+                DrawerArrowToggle, DrawerLayout, ExtendedFloatingActionButton,
+                ExtendedFloatingActionButton_Behavior_Layout, FloatingActionButton,
+                FloatingActionButton_Behavior_Layout, FlowLayout, FontFamily, FontFamilyFont,
+                ForegroundLinearLayout, Fragment, FragmentContainerView, GradientColor, GradientColorItem,
+                Insets, ItemsViewRendererTheme, LinearLayoutCompat, LinearLayoutCompat_Layout, ListPopupWindow,
+                MaterialAlertDialog, MaterialAlertDialogTheme, MaterialAutoCompleteTextView, MaterialButton,
+                MaterialButtonToggleGroup, MaterialCalendar, MaterialCalendarItem, MaterialCardView,
+                MaterialCheckBox, MaterialRadioButton, MaterialShape, MaterialTextAppearance, MaterialTextView,
+                MenuGroup, MenuItem, MenuView, NavigationView, PopupWindow, PopupWindowBackgroundState,
+                RangeSlider, RecycleListView, RecyclerView, ScrimInsetsFrameLayout,
+                ScrollingViewBehavior_Layout, ScrollViewRendererTheme, SearchView, ShapeableImageView,
+                ShapeAppearance, Slider, Snackbar, SnackbarLayout, Spinner, StateListDrawable,
+                StateListDrawableItem, SwipeRefreshLayout, SwitchCompat, SwitchMaterial, TabItem, TabLayout,
+                TextAppearance, TextInputEditText, TextInputLayout, ThemeEnforcement, Toolbar, Tooltip, View,
+                ViewBackgroundHelper, ViewPager2, ViewStubCompat;
+            
             static Styleable() {
                 ActionBar = new int[] {
                         2130903092,

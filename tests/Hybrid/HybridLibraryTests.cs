@@ -83,6 +83,7 @@ namespace CalnoMex.Tests.Hybrid
             Assert.Equal("BelnoTraBridge.reply(\"7\", \"p:nuts:2:kg\", null);", controller.Scripts[1]);
             Assert.StartsWith("BelnoTraBridge.reply(\"7\", null, ", controller.Scripts[2]);
             Assert.Throws<RedundantHandlerException>(() => controller.Add(new ClassBridge<Calculator>()));
+            Assert.Throws<InvalidGenericTypeException>(() => new ClassBridge<IBridgeHandler>());
         }
     }
 }

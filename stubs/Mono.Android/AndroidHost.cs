@@ -59,6 +59,8 @@ namespace Android.Host
         public static Application StartApplication(Type appType)
         {
             Application app = null;
+            // Android makes the app's data folder when it installs the app.
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
             RunOnUiThread(() =>
             {
                 app = (Application)Activator.CreateInstance(appType, IntPtr.Zero, JniHandleOwnership.DoNotTransfer);

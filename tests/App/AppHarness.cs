@@ -25,7 +25,7 @@ namespace CalnoMex.Tests.App
 
         public StubServer Server { get; private set; }
         public MainActivity Activity { get; private set; }
-        public WebView WebView { get; private set; }
+        public WebView WebView { get; set; }
 
         static AppHarness()
         {
@@ -48,9 +48,11 @@ namespace CalnoMex.Tests.App
             Environment.SetEnvironmentVariable("CALNOMEX_IDENTITY_URL", harness.Server?.IdentityUrl ?? "http://127.0.0.1:1/identity");
             AndroidHost.Reset();
             LocalDeviceService.AppVariables.Clear();
+            BelnoTra.Hybrid.Utilities.TranslationHelper.Translations = new System.Collections.Generic.Dictionary<string, string>();
             AndroidHost.StartApplication(typeof(CalnoMex.Android.App));
             AndroidHost.LaunchMainActivity(typeof(CalnoMex.Android.App).Assembly);
-            WaitUntil(() => AndroidHost.CurrentActivity is MainActivity || AndroidHost.Crashes.Length > 0);
+            // The activity is current before its OnCreate has set the layout: wait for the WebView.
+            WaitUntil(() => (AndroidHost.CurrentActivity as MainActivity)?.FindViewById<WebView>(Resource.Id.aWebView) != null || AndroidHost.Crashes.Length > 0);
             harness.Activity = AndroidHost.CurrentActivity as MainActivity;
             harness.WebView = harness.Activity?.FindViewById<WebView>(Resource.Id.aWebView);
             WaitUntil(() => harness.WebView?.Url != null || AndroidHost.Crashes.Length > 0);

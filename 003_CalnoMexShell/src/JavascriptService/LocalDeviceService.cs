@@ -55,7 +55,7 @@ namespace CalnoMex.Shell.JavascriptService
                     var documentFolder = ImplementationKernel.Kernel.Get<IFileSystem>().GetApplicationDataFolder("prod");
                     settingValue = settingValue.Replace(documentFolder, "").TrimStart('/').TrimStart('\\');
                     Constants.LOCAL_DATA_PATH = Path.Combine(documentFolder, settingValue);
-                    if (!Directory.Exists(settingValue))
+                    if (!Directory.Exists(Constants.LOCAL_DATA_PATH))
                     {
                         Directory.CreateDirectory(Constants.LOCAL_DATA_PATH);
                     }
@@ -441,7 +441,7 @@ namespace CalnoMex.Shell.JavascriptService
                     File.Delete(path);
                 } else if(isFolder && Directory.Exists(path))
                 {
-                    ShellHelper.DeleteFolder(path);
+                    Directory.Delete(path, true);
                 }
                 return ReturnResult(true);
             });

@@ -35,7 +35,7 @@ namespace BelnoTra.Hybrid.Bridge
             }
         }
 
-        public IBridgeHandler[] GetHandlers()
+        protected IBridgeHandler[] GetHandlers()
         {
             lock (Handlers)
                 return Handlers.Values.ToArray();

@@ -154,7 +154,7 @@ namespace BelnoTra.Hybrid.HybridBridge
         /// BelnoTraBridge.call posts a JavascriptCall and returns a Promise that the native reply
         /// settles; window.ClassName.Method(...) calls it for every handler's methods.
         /// </summary>
-        public string GenerateBridgeScript()
+        private string GenerateBridgeScript()
         {
             var sb = new StringBuilder();
             sb.Append("(function(){var calls={},nextId=1;window.BelnoTraBridge={");

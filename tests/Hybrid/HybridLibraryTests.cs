@@ -76,11 +76,11 @@ namespace CalnoMex.Tests.Hybrid
             controller.Add(new ClassBridge<Calculator>().AddInstance(new Calculator { Prefix = "p" }));
 
             controller.HandleJavascriptCall(Call("Calculator", "Describe", "[\"bolts\", 21]"));
-            controller.HandleJavascriptCall(Call("Calculator", "Describe", "[\"nuts\", 1, \"kg\"]"));
+            controller.HandleJavascriptCall(Call("Calculator", "Describe", "[\"nuts\", 1, \"2024-05-01T10:00:00\"]"));
             controller.HandleJavascriptCall(Call("Calculator", "Missing", "[]"));
 
             Assert.Equal("BelnoTraBridge.reply(\"7\", \"p:bolts:42:items\", null);", controller.Scripts[0]);
-            Assert.Equal("BelnoTraBridge.reply(\"7\", \"p:nuts:2:kg\", null);", controller.Scripts[1]);
+            Assert.Equal("BelnoTraBridge.reply(\"7\", \"p:nuts:2:2024-05-01T10:00:00\", null);", controller.Scripts[1]);
             Assert.StartsWith("BelnoTraBridge.reply(\"7\", null, ", controller.Scripts[2]);
             Assert.Throws<RedundantHandlerException>(() => controller.Add(new ClassBridge<Calculator>()));
             Assert.Throws<InvalidGenericTypeException>(() => new ClassBridge<IBridgeHandler>());

@@ -3,6 +3,7 @@
 // from standard input to the app:
 //   {...}          a page message, as the page's JSObject.PostMessage(json) sends it
 //   back           the Back button          ok | cancel    a button of the open dialog
+//   home           leave the app (Home)     return         open the app again
 //   nfc <uri>      an NFC tag with that URI  sleep <secs>   wait before the next line
 // The WebView stand-in prints what it loads and evaluates.
 using System;
@@ -24,6 +25,10 @@ public static class Program
                 PostMessage(line);
             else if (line == "back")
                 AndroidHost.Back();
+            else if (line == "home")
+                AndroidHost.Home();
+            else if (line == "return")
+                AndroidHost.Return();
             else if (line == "ok" || line == "cancel")
                 AndroidHost.ClickDialog(line == "ok");
             else if (line.StartsWith("nfc "))

@@ -1,6 +1,7 @@
 // Stand-in's own surface (not Android API): plays the device around the app. It starts the
-// Application and launcher activity, drives the one UI thread, takes the user's part (Back, NFC tag,
-// dialog buttons) and holds the device inputs the stand-ins read, each from an environment variable.
+// Application and launcher activity, drives the one UI thread, takes the user's part (Back, Home,
+// opening the app again, NFC tag, dialog buttons) and holds the device inputs the stand-ins read,
+// each from an environment variable.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -100,6 +101,12 @@ namespace Android.Host
 
         /// <summary>The user presses Back.</summary>
         public static void Back() => Post(() => CurrentActivity?.OnBackPressed());
+
+        /// <summary>The user leaves the app (Home): the current activity gets OnPause and OnStop and stays current.</summary>
+        public static void Home() => Post(() => CurrentActivity?.Leave());
+
+        /// <summary>The user opens the app again: the current activity gets OnStart and OnResume.</summary>
+        public static void Return() => Post(() => CurrentActivity?.Return());
 
         /// <summary>The user holds an NDEF tag carrying this URI to the device.</summary>
         public static void TapNfcTag(string uri)

@@ -1,7 +1,8 @@
 // Stand-in for Xamarin.Android's Android.App (Application, Activity, [Activity], [Application], Result):
 // StartActivity creates the activity and runs OnCreate/OnStart/OnResume on the UI thread while the
 // previous one gets OnPause/OnStop (and OnDestroy when its [Activity] has NoHistory); Finish runs
-// OnPause/OnStop/OnDestroy; SetContentView inflates the app's layout XML; the create-document screen
+// OnPause/OnStop/OnDestroy; the user's leaving (Home) and return run OnPause/OnStop and OnStart/OnResume;
+// SetContentView inflates the app's layout XML; the create-document screen
 // answers from AndroidHost.SaveFolder.
 using System;
 using System.Collections.Generic;
@@ -48,6 +49,7 @@ namespace Android.App
     {
         static readonly List<Activity> stack = new List<Activity>();
         Dictionary<int, View> views = new Dictionary<int, View>();
+        bool stopped;
 
         public Application Application => (Application)global::Android.App.Application.Context;
 
@@ -91,6 +93,26 @@ namespace Android.App
         }
 
         internal void DeliverNewIntent(Intent intent) => OnNewIntent(intent);
+
+        /// <summary>Runs on the UI thread: the user leaves the app (Home) and the activity stays in the stack.</summary>
+        internal void Leave()
+        {
+            if (stopped) return;
+            stopped = true;
+            AndroidHost.Log($"[Activity] stop {GetType().Name}");
+            OnPause();
+            OnStop();
+        }
+
+        /// <summary>Runs on the UI thread: the user opens the app again.</summary>
+        internal void Return()
+        {
+            if (!stopped) return;
+            stopped = false;
+            AndroidHost.Log($"[Activity] start {GetType().Name}");
+            OnStart();
+            OnResume();
+        }
 
         /// <summary>Runs on the UI thread.</summary>
         internal static void Launch(Intent intent)

@@ -442,7 +442,6 @@ namespace CalnoMex.Shell
                     if (bytesRead < chunkSize)
                     {
                         Array.Resize(ref buffer, bytesRead);
-                        rangeEnd--;
                     }
                     offset += bytesRead;
 

@@ -65,7 +65,7 @@ namespace CalnoMex.Shell
                 }
                 if (isInstallerViewOnly)
                 {
-                    HttpClient client = new HttpClient();
+                    using HttpClient client = new HttpClient();
                     // installer.html is fetched fresh and saved into the view folder, so it is
                     // served locally like the rest of the view.
                     var instalerViewHtml = client.GetStringAsync(new Uri(ShellHelper.GetServiceUrl() + "/installer.html")).GetAwaiter().GetResult();

@@ -59,7 +59,10 @@ namespace BelnoTra.Hybrid.Android.Essentials
                     {
                         using (MemoryStream memoryStream = new MemoryStream())
                         {
-                            (await photoCapture.OpenReadAsync()).CopyTo(memoryStream);
+                            using (Stream photoStream = await photoCapture.OpenReadAsync())
+                            {
+                                photoStream.CopyTo(memoryStream);
+                            }
                             data = memoryStream.ToArray();
                         }
                     }

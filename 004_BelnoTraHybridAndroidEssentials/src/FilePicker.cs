@@ -55,10 +55,9 @@ namespace BelnoTra.Hybrid.Android.Essentials
             {
                 this.filePath = filePath;
                 var intent = new Intent(Intent.ActionCreateDocument);
-                // TryGetValue sets the out value to null on a miss, so the "application/zip"
-                // initial value never survives. An unmapped extension passes null to SetType.
+                // An unmapped extension keeps the "application/zip" type.
                 string mimeTypeMapping = "application/zip";
-                MimeTypeMappings.TryGetValue(System.IO.Path.GetExtension(filePath), out mimeTypeMapping);
+                mimeTypeMapping = MimeTypeMappings.TryGetValue(System.IO.Path.GetExtension(filePath), out var mappedType) ? mappedType : mimeTypeMapping;
 
                 intent.SetType(mimeTypeMapping);
                 intent.PutExtra(Intent.ExtraTitle, System.IO.Path.GetFileName(filePath));
@@ -83,14 +82,25 @@ namespace BelnoTra.Hybrid.Android.Essentials
                         global::Android.Net.Uri fileUri = global::Android.Net.Uri.Parse(data.DataString);
 
                         Stream outputStream = BaseApp.GetInstance().GetCurrentActivity().ContentResolver.OpenOutputStream(fileUri, "w");
+                        try
+                        {
+                            // The source file is read fully into memory before it is copied.
+                            var fileBytes = System.IO.File.ReadAllBytes(this.filePath);
+                            Stream fileStream = new MemoryStream(fileBytes);
 
-                        // The source file is read fully into memory before it is copied.
-                        var fileBytes = System.IO.File.ReadAllBytes(this.filePath);
-                        Stream fileStream = new MemoryStream(fileBytes);
-
-                        fileStream.CopyTo(outputStream);
-                        outputStream.Flush();
-                        outputStream.Close();
+                            fileStream.CopyTo(outputStream);
+                            outputStream.Flush();
+                        }
+                        catch (Exception exception)
+                        {
+                            // A failed copy fails the pending save instead of leaving it waiting.
+                            browseAndSaveFileTaskCompletionSource.SetException(exception);
+                            return;
+                        }
+                        finally
+                        {
+                            outputStream.Close();
+                        }
                     }
                 }
             }
@@ -104,10 +114,6 @@ namespace BelnoTra.Hybrid.Android.Essentials
             browseAndSaveFileTaskCompletionSource.SetResult(true);
         }
 
-        /// <summary>
-        /// allowedTypes must not be null despite the default, because Length is read before it is
-        /// used.
-        /// </summary>
         public FileData PickFile(string[] allowedTypes=null)
         {
             FileData fileData = null;
@@ -121,7 +127,7 @@ namespace BelnoTra.Hybrid.Android.Essentials
                 if (storageReadPermissionStatus == PermissionStatus.Granted)
                 {
                     FileResult pickResult;
-                    if (allowedTypes.Length == 1 && allowedTypes.Contains("image/*"))
+                    if (allowedTypes?.Length == 1 && allowedTypes.Contains("image/*"))
                     {
                         pickResult = await MediaPicker.PickPhotoAsync();
                     } else

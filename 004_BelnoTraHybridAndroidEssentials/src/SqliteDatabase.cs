@@ -18,6 +18,7 @@ namespace BelnoTra.Hybrid.Android.Essentials
         private static SqliteDatabase _instance = null;
         private static IntPtr NegativePointer = new IntPtr(-1);
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void InitializeLocalDatabase()
         {
             // The connection is opened only if the file already exists, so the Create flag never
@@ -34,6 +35,7 @@ namespace BelnoTra.Hybrid.Android.Essentials
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static SqliteDatabase GetInstance()
         {
             if (_instance == null)

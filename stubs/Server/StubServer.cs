@@ -313,9 +313,13 @@ namespace CalnoMex.Stubs.Server
                 if (identifier == null) return Results.BadRequest("Missing storageIdentifier, a 'file' part or a valid file name");
                 var range = ctx.Request.Headers["Content-Range"].ToString();
                 if (string.IsNullOrEmpty(range)) range = file.Headers["Content-Range"].ToString();
-                // "bytes a-b/total": only a matters; a chunk at 0 starts the file anew, others are appended.
+                // "bytes a-b/total", b the chunk's last byte: a chunk at 0 starts the file anew, others are
+                // appended; a range that does not span the chunk's bytes is refused.
                 var dash = range.IndexOf('-');
+                var slash = range.IndexOf('/');
                 long.TryParse(dash > 6 ? range.Substring(6, dash - 6).Trim() : "0", out var start);
+                if (dash > 6 && slash > dash && (!long.TryParse(range.Substring(dash + 1, slash - dash - 1), out var end) || end - start + 1 != file.Length))
+                    return Results.BadRequest($"Content-Range {range} does not match the chunk's {file.Length} bytes");
                 var full = FullPath(identifier);
                 Directory.CreateDirectory(Path.GetDirectoryName(full));
                 using (var fs = new FileStream(full, start == 0 ? FileMode.Create : FileMode.Append))

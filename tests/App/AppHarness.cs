@@ -34,9 +34,10 @@ namespace CalnoMex.Tests.App
 
         /// <summary>
         /// Starts the server stand-in (none when options is null and withServer false) and the app;
-        /// returns once the first page has loaded or the UI thread has crashed.
+        /// returns once the first page has loaded or the UI thread has crashed. With leaveAndReturn
+        /// the user leaves the splash screen at once and comes back.
         /// </summary>
-        public static AppHarness Start(bool freshData = true, bool withServer = true, StubServerOptions options = null)
+        public static AppHarness Start(bool freshData = true, bool withServer = true, StubServerOptions options = null, bool leaveAndReturn = false)
         {
             if (freshData && Directory.Exists(DataHome))
                 Directory.Delete(DataHome, true);
@@ -51,6 +52,11 @@ namespace CalnoMex.Tests.App
             BelnoTra.Hybrid.Utilities.TranslationHelper.Translations = new System.Collections.Generic.Dictionary<string, string>();
             AndroidHost.StartApplication(typeof(CalnoMex.Android.App));
             AndroidHost.LaunchMainActivity(typeof(CalnoMex.Android.App).Assembly);
+            if (leaveAndReturn)
+            {
+                AndroidHost.Home();
+                AndroidHost.Return();
+            }
             // The activity is current before its OnCreate has set the layout: wait for the WebView.
             WaitUntil(() => (AndroidHost.CurrentActivity as MainActivity)?.FindViewById<WebView>(Resource.Id.aWebView) != null || AndroidHost.Crashes.Length > 0);
             harness.Activity = AndroidHost.CurrentActivity as MainActivity;

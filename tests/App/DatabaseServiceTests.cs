@@ -42,6 +42,9 @@ namespace CalnoMex.Tests.App
                 Assert.True((bool)Db(app, "SetWorkingDatabaseFilePath", path));
                 Assert.Equal(folder, (string)Db(app, "GetWorkingDatabaseFilePath"));
                 Assert.Equal(7, (int)Db(app, "GetDatabaseVersion"));
+                // A folder without the database keeps the working folder.
+                Assert.False((bool)Db(app, "SetWorkingDatabaseFilePath", AppHarness.DataHome));
+                Assert.Equal(folder, (string)Db(app, "GetWorkingDatabaseFilePath"));
 
                 Assert.Equal(1, (int)Db(app, "ExecuteNonQuery", Query("INSERT INTO Item VALUES (?, ?, ?)", 2, "nut", 0.5)));
                 Assert.Equal("bolt", (string)Db(app, "ExecuteScalar", Query("SELECT Name FROM Item WHERE Price > ?", 1)));

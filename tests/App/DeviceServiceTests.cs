@@ -140,6 +140,19 @@ namespace CalnoMex.Tests.App
                 AndroidHost.SaveFolder = Path.Combine(AppHarness.DataHome, "Documents");
                 Assert.True((bool)Device(app, "BrowseAndSaveFile", file));
                 Assert.Equal("zip bytes", File.ReadAllText(Path.Combine(AndroidHost.SaveFolder, "result.zip")));
+                var log = new List<string>();
+                var writer = AndroidHost.LogWriter;
+                AndroidHost.LogWriter = line => { lock (log) log.Add(line); };
+                try
+                {
+                    Assert.True((bool)Device(app, "BrowseAndSaveFile", Write("export/result.csv", "a,b")));
+                }
+                finally
+                {
+                    AndroidHost.LogWriter = writer;
+                }
+                // An extension with no known type is offered as a zip.
+                Assert.Contains(log, line => line.StartsWith("[Device] create document result.csv (application/zip)"));
                 AndroidHost.SaveFolder = null;
                 Assert.False((bool)Device(app, "BrowseAndSaveFile", file));
             }
@@ -154,6 +167,8 @@ namespace CalnoMex.Tests.App
                 var a = Write("src/a.txt", "A");
                 Write("src/sub/b.txt", "B");
                 var zip = Path.Combine(home, "src.zip");
+                Assert.True((bool)Device(app, "CompressFromFolder", Path.Combine(home, "src"), zip, "root"));
+                // Again into the same archive: a fresh one, not the entries twice.
                 Assert.True((bool)Device(app, "CompressFromFolder", Path.Combine(home, "src"), zip, "root"));
                 Assert.True((bool)Device(app, "DecompressToFolders", zip, Path.Combine(home, "out")));
                 Assert.Equal("A", File.ReadAllText(Path.Combine(home, "out/root/a.txt")));

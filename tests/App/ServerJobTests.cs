@@ -81,6 +81,10 @@ namespace CalnoMex.Tests.App
                 Assert.Equal(1, (int)app.Result("LocalDeviceService", "CheckUpgradeLevel")["Data"]);
                 WriteVersion(view, "2.2.0.0", "1.0.0.1");
                 Assert.Equal(2, (int)app.Result("LocalDeviceService", "CheckUpgradeLevel")["Data"]);
+                // A version that is no Version still installs, and the stored one stays.
+                WriteVersion(view, "2.3-beta", "1.0.0.0");
+                Assert.True((bool)app.Result("LocalDeviceService", "DownloadViewEngine")["Data"]);
+                Assert.Equal("2.1.0.0", ShellHelper.GetViewVersion());
 
                 Assert.True((bool)app.Result("LocalDeviceService", "UpgradeViewEngine")["Data"]);
                 AppHarness.WaitUntil(() => app.WebView.Url.EndsWith("/installer.html"));

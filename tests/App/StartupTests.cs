@@ -28,9 +28,11 @@ namespace CalnoMex.Tests.App
                 Assert.True((bool)app.Result("LocalDeviceService", "DownloadViewEngine")["Data"]);
                 AppHarness.WaitUntil(() => app.WebView.Url.EndsWith("/index.html"));
             }
-            using (var app = AppHarness.Start(freshData: false))
+            // The user leaves the splash and comes back while the startup runs: one startup, one main screen.
+            using (var app = AppHarness.Start(freshData: false, leaveAndReturn: true))
             {
                 Assert.EndsWith("55551//index.html", app.WebView.Url);
+                AndroidHost.WaitForIdle(TimeSpan.FromSeconds(30));
                 Assert.Empty(AndroidHost.Crashes);
             }
         }

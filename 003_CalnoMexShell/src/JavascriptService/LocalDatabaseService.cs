@@ -31,19 +31,21 @@ namespace CalnoMex.Shell.JavascriptService
                  var isFolder = Directory.Exists(filePath);
 
                  var result = false;
+                 var workingFolder = Constants.WORKING_LOCAL_DATA_PATH;
                  
                  if (isFile)
                  {
-                    Constants.WORKING_LOCAL_DATA_PATH = Path.GetDirectoryName(filePath);
+                    workingFolder = Path.GetDirectoryName(filePath);
                  }
                  else if (isFolder){
-                    Constants.WORKING_LOCAL_DATA_PATH = filePath;
+                    workingFolder = filePath;
                  }
 
-                 // The database is reopened only if the expected file exists there; otherwise
-                 // false is returned and the connection is untouched.
-                 if(File.Exists(Path.Combine(Constants.WORKING_LOCAL_DATA_PATH, Constants.LOCAL_DATABASE_NAME)))
+                 // The folder is taken and the database reopened only if the expected file exists
+                 // there; otherwise false is returned and the folder and connection are untouched.
+                 if(File.Exists(Path.Combine(workingFolder, Constants.LOCAL_DATABASE_NAME)))
                  {
+                    Constants.WORKING_LOCAL_DATA_PATH = workingFolder;
                     ImplementationKernel.Kernel.Get<ILocalDatabase>().ReInitInstance();
                     result = true;
                  }

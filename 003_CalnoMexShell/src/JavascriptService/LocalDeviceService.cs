@@ -280,7 +280,7 @@ namespace CalnoMex.Shell.JavascriptService
                                     }
                                     System.IO.Compression.ZipFile.ExtractToDirectory(downloadingResult.FilePath, viewEngineFolder);
                                     File.Delete(downloadingResult.FilePath);
-                                    ShellHelper.SetViewVersion(newViewVersion.ToString());
+                                    ShellHelper.SetViewVersion(newViewVersion?.ToString() ?? ShellHelper.GetViewVersion());
                                     ShellHelper.SetPreviousShellVersion(ImplementationKernel.Kernel.Get<IHybridApp>().GetShellInfo().ShellVersion);
                                     ShellStartup.UpgradeAndRunViewEngine(false);
                                 }
@@ -399,7 +399,7 @@ namespace CalnoMex.Shell.JavascriptService
         {
             return PerformAction(() =>
             {
-                using(FileStream fs = new FileStream(destinationFolder, FileMode.OpenOrCreate))
+                using(FileStream fs = new FileStream(destinationFolder, FileMode.Create))
                 {
                     using(ZipArchive zipArchive = new ZipArchive(fs, ZipArchiveMode.Update))
                     {

@@ -23,6 +23,12 @@ namespace CalnoMex.Android
         , ConfigurationChanges = ConfigChanges.KeyboardHidden | ConfigChanges.Orientation | ConfigChanges.ScreenSize )]
     public class SplashScreenActivity : Activity
     {
+        /// <summary>
+        /// The running startup: a splash resumed while it runs (the user left and came back)
+        /// starts no second one.
+        /// </summary>
+        static Task startupWork;
+
         protected override void OnCreate(Bundle? savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
@@ -34,10 +40,11 @@ namespace CalnoMex.Android
         protected override void OnResume()
         {
             base.OnResume();
+            if (startupWork?.IsCompleted == false) return;
 
             // Startup runs off the UI thread, so the splash layout stays on screen while the
             // working database is prepared.
-            Task startupWork = new Task(() =>
+            startupWork = new Task(() =>
             {
                 SimulateStartup();
             });

@@ -28,6 +28,23 @@ namespace CalnoMex.Tests.App
             return path;
         }
 
+        /// <summary>Runs the action and returns the lines the stand-ins logged meanwhile.</summary>
+        private static List<string> LogOf(Action action)
+        {
+            var log = new List<string>();
+            var writer = AndroidHost.LogWriter;
+            AndroidHost.LogWriter = line => { lock (log) log.Add(line); };
+            try
+            {
+                action();
+            }
+            finally
+            {
+                AndroidHost.LogWriter = writer;
+            }
+            return log;
+        }
+
         /// <summary>A PNG of the QR code for text, as the camera would see it.</summary>
         private static string QrImage(string text)
         {
@@ -140,17 +157,7 @@ namespace CalnoMex.Tests.App
                 AndroidHost.SaveFolder = Path.Combine(AppHarness.DataHome, "Documents");
                 Assert.True((bool)Device(app, "BrowseAndSaveFile", file));
                 Assert.Equal("zip bytes", File.ReadAllText(Path.Combine(AndroidHost.SaveFolder, "result.zip")));
-                var log = new List<string>();
-                var writer = AndroidHost.LogWriter;
-                AndroidHost.LogWriter = line => { lock (log) log.Add(line); };
-                try
-                {
-                    Assert.True((bool)Device(app, "BrowseAndSaveFile", Write("export/result.csv", "a,b")));
-                }
-                finally
-                {
-                    AndroidHost.LogWriter = writer;
-                }
+                var log = LogOf(() => Assert.True((bool)Device(app, "BrowseAndSaveFile", Write("export/result.csv", "a,b"))));
                 // An extension with no known type is offered as a zip.
                 Assert.Contains(log, line => line.StartsWith("[Device] create document result.csv (application/zip)"));
                 AndroidHost.SaveFolder = null;
@@ -193,29 +200,20 @@ namespace CalnoMex.Tests.App
         [Fact]
         public void OpenJobsReachTheDevice()
         {
-            var log = new List<string>();
-            var writer = AndroidHost.LogWriter;
-            AndroidHost.LogWriter = line => { lock (log) log.Add(line); };
-            try
+            string file = null;
+            var log = LogOf(() =>
             {
                 using (var app = AppHarness.Start())
                 {
-                    var file = Write("manual.pdf", "%PDF");
+                    file = Write("manual.pdf", "%PDF");
                     Assert.True((bool)Device(app, "OpenExternalUrl", "https://portal.example/help"));
                     Assert.True((bool)Device(app, "OpenInternalFile", file));
                     Assert.True((bool)Device(app, "OpenAppSetting"));
-                    lock (log)
-                    {
-                        Assert.Contains("[Device] open url https://portal.example/help", log);
-                        Assert.Contains($"[Device] open file {file}", log);
-                        Assert.Contains("[Device] open app settings", log);
-                    }
                 }
-            }
-            finally
-            {
-                AndroidHost.LogWriter = writer;
-            }
+            });
+            Assert.Contains("[Device] open url https://portal.example/help", log);
+            Assert.Contains($"[Device] open file {file}", log);
+            Assert.Contains("[Device] open app settings", log);
         }
 
         [Fact]

@@ -24,10 +24,10 @@ namespace CalnoMex.Android
     public class SplashScreenActivity : Activity
     {
         /// <summary>
-        /// The running startup: a splash resumed while it runs (the user left and came back)
-        /// starts no second one.
+        /// This splash's startup: resumed again (the user left and came back), it starts no second
+        /// one.
         /// </summary>
-        static Task startupWork;
+        Task startupWork;
 
         protected override void OnCreate(Bundle? savedInstanceState)
         {
@@ -40,7 +40,7 @@ namespace CalnoMex.Android
         protected override void OnResume()
         {
             base.OnResume();
-            if (startupWork?.IsCompleted == false) return;
+            if (startupWork != null) return;
 
             // Startup runs off the UI thread, so the splash layout stays on screen while the
             // working database is prepared.

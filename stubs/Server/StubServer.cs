@@ -1,6 +1,6 @@
 // Stand-in for the app's remote server: the API service (/api-inspect) and the identity service
 // (/identity) the shell talks to, on loopback, doing the real work from its input. Routes follow the
-// shell's Refit interfaces (003_CalnoMexShell/src/ApiService/I*ApiService.cs).
+// shell's Refit interfaces (CalnoMex.Shell/ApiService/I*ApiService.cs).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

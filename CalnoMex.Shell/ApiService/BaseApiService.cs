@@ -106,7 +106,7 @@ namespace CalnoMex.Shell.ApiService
             {
                 RefreshToken = LocalDeviceService.AppVariables.ContainsKey(refreshTokenKey) ? LocalDeviceService.AppVariables[refreshTokenKey].ToString() : "",
                 GrantType = Constants.GRAND_TYPE_REFRESH_TOKEN,
-                ClientId = "YOUR_CLIENT_ID",
+                ClientId = EnvironmentVariables.ClientID,
                 RequestCompanyId = requestCompanyId
             });
 
@@ -128,7 +128,7 @@ namespace CalnoMex.Shell.ApiService
                 Username = username,
                 Password = refreshCredential.Data,
                 GrantType = Constants.GRAND_TYPE_PASSWORD,
-                ClientId = "YOUR_CLIENT_ID"
+                ClientId = EnvironmentVariables.ClientID
             });
 
             if (refreshToken != null)

@@ -1,6 +1,7 @@
 using Ninject;
 using CalnoMex.Shell;
 using BelnoTra.Hybrid;
+using BelnoTra.Hybrid.Enums;
 using BelnoTra.Hybrid.Essentials;
 using System;
 using System.Threading.Tasks;
@@ -48,8 +49,8 @@ namespace CalnoMex.Shell.JavascriptService
 
                 // Both keys must exist in AppVariables whenever the flag is set, or the indexer
                 // lookup fails.
-                var accessTokenKey = ShellHelper.GenerateLocalKey("AccessToken");
-                var refreshTokenKey = ShellHelper.GenerateLocalKey("RefreshToken");
+                var accessTokenKey = ShellHelper.GenerateLocalKey(Constants.ACCESS_TOKEN);
+                var refreshTokenKey = ShellHelper.GenerateLocalKey(Constants.REFRESH_TOKEN);
 
                 return new JavascriptServiceResult<T>() {
                     IsSuccess = true, 
@@ -73,8 +74,8 @@ namespace CalnoMex.Shell.JavascriptService
             // tokens again.
             if (HasNewAccessToken)
             {
-                var accessTokenKey = ShellHelper.GenerateLocalKey("AccessToken");
-                var refreshTokenKey = ShellHelper.GenerateLocalKey("RefreshToken");
+                var accessTokenKey = ShellHelper.GenerateLocalKey(Constants.ACCESS_TOKEN);
+                var refreshTokenKey = ShellHelper.GenerateLocalKey(Constants.REFRESH_TOKEN);
 
                 return new JavascriptServiceResult<T>()
                 {

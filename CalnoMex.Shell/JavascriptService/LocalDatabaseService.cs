@@ -15,7 +15,7 @@ namespace CalnoMex.Shell.JavascriptService
         /// Resolved once when the class is first used; later copies compare the working path
         /// against it.
         /// </summary>
-        public static string WORKING_DATABASE_PATH = ImplementationKernel.Kernel.Get<IFileSystem>().GetApplicationDataFolder("prod");
+        public static string WORKING_DATABASE_PATH = ImplementationKernel.Kernel.Get<IFileSystem>().GetApplicationDataFolder(EnvironmentVariables.EnvironmentName);
         /// <summary>
         /// Serializes the working-to-local database file copies.
         /// </summary>

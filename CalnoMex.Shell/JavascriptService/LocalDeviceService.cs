@@ -52,7 +52,7 @@ namespace CalnoMex.Shell.JavascriptService
             {
                 if (string.Compare(settingKey, "LocalDataPath", true) == 0)
                 {
-                    var documentFolder = ImplementationKernel.Kernel.Get<IFileSystem>().GetApplicationDataFolder("prod");
+                    var documentFolder = ImplementationKernel.Kernel.Get<IFileSystem>().GetApplicationDataFolder(EnvironmentVariables.EnvironmentName);
                     settingValue = settingValue.Replace(documentFolder, "").TrimStart('/').TrimStart('\\');
                     Constants.LOCAL_DATA_PATH = Path.Combine(documentFolder, settingValue);
                     if (!Directory.Exists(Constants.LOCAL_DATA_PATH))
@@ -60,14 +60,14 @@ namespace CalnoMex.Shell.JavascriptService
                         Directory.CreateDirectory(Constants.LOCAL_DATA_PATH);
                     }
                 }
-                ImplementationKernel.Kernel.Get<IAppSettings>().AddOrUpdateValue($"prod.{settingKey}", settingValue, "prod");
+                ImplementationKernel.Kernel.Get<IAppSettings>().AddOrUpdateValue($"{EnvironmentVariables.EnvironmentName}.{settingKey}", settingValue, EnvironmentVariables.EnvironmentName);
                 return ReturnResult(true);
             });
         }
 
         public static JavascriptServiceResult<string> GetAppSettingValue(string settingKey, string defaultSettingValue)
         {
-            return ReturnResult(ImplementationKernel.Kernel.Get<IAppSettings>().GetValueOrDefault($"prod.{settingKey}", defaultSettingValue, "prod"));
+            return ReturnResult(ImplementationKernel.Kernel.Get<IAppSettings>().GetValueOrDefault($"{EnvironmentVariables.EnvironmentName}.{settingKey}", defaultSettingValue, EnvironmentVariables.EnvironmentName));
         }
 
         public static JavascriptServiceResult<bool> RemoveAppSettingValue(string settingKey)
@@ -78,7 +78,7 @@ namespace CalnoMex.Shell.JavascriptService
                 {
                     Constants.LOCAL_DATA_PATH = "";
                 }
-                ImplementationKernel.Kernel.Get<IAppSettings>().Remove($"prod.{settingKey}", "prod");
+                ImplementationKernel.Kernel.Get<IAppSettings>().Remove($"{EnvironmentVariables.EnvironmentName}.{settingKey}", EnvironmentVariables.EnvironmentName);
                 return ReturnResult(true);
             });
         }
@@ -251,8 +251,8 @@ namespace CalnoMex.Shell.JavascriptService
                 using (CancellationTokenSource cancellationTokenSource = new CancellationTokenSource())
                 {
                     Version newViewVersion = null;
-                    var appDataFolder = ImplementationKernel.Kernel.Get<IFileSystem>().GetApplicationDataFolder("prod");
-                    var viewEngineFolder = ImplementationKernel.Kernel.Get<IFileSystem>().GetViewEngineFolder("prod");
+                    var appDataFolder = ImplementationKernel.Kernel.Get<IFileSystem>().GetApplicationDataFolder(EnvironmentVariables.EnvironmentName);
+                    var viewEngineFolder = ImplementationKernel.Kernel.Get<IFileSystem>().GetViewEngineFolder(EnvironmentVariables.EnvironmentName);
                     var response = SettingsApiService.GetViewVersion();
                     if(response.ViewVersion != null && !string.IsNullOrEmpty(response.ViewVersion))
                     {
@@ -541,7 +541,7 @@ namespace CalnoMex.Shell.JavascriptService
                 {
                     response = httpClient.GetStringAsync(new Uri($"{ShellHelper.GetServiceUrl()}/installer.html")).GetAwaiter().GetResult();
                 }
-                File.WriteAllText(Path.Combine(ImplementationKernel.Kernel.Get<IFileSystem>().GetViewEngineFolder("prod"), "installer.html"), response);
+                File.WriteAllText(Path.Combine(ImplementationKernel.Kernel.Get<IFileSystem>().GetViewEngineFolder(EnvironmentVariables.EnvironmentName), "installer.html"), response);
 
                 ImplementationKernel.Kernel.Get<IMainThread>().BeginInvokeOnMainThread(() =>
                 {

@@ -72,13 +72,13 @@ namespace AlnoRel.Android
             // may have been lost with the process, so the paths are derived again here.
             if (savedInstanceState != null)
             {
-                var workingDataPath = ImplementationKernel.Kernel.Get<IFileSystem>().GetApplicationDataFolder("prod");
+                var workingDataPath = ImplementationKernel.Kernel.Get<IFileSystem>().GetApplicationDataFolder(EnvironmentVariables.EnvironmentName);
                 // The stored path may be absolute. Removing the working folder and leading
                 // separators keeps Path.Combine from dropping workingDataPath. For example,
                 // working "/data/w" with setting "/data/w/Local" gives "Local", then
                 // "/data/w/Local". An empty setting makes LOCAL_DATA_PATH equal the working
                 // folder.
-                var localDataPath = ImplementationKernel.Kernel.Get<IAppSettings>().GetValueOrDefault("prod.LocalDataPath", "", "prod").Replace(workingDataPath, "").TrimStart('/').TrimStart('\\');
+                var localDataPath = ImplementationKernel.Kernel.Get<IAppSettings>().GetValueOrDefault($"{EnvironmentVariables.EnvironmentName}.LocalDataPath", "", EnvironmentVariables.EnvironmentName).Replace(workingDataPath, "").TrimStart('/').TrimStart('\\');
                 Constants.LOCAL_DATA_PATH = Path.Combine(workingDataPath, localDataPath);
                 Constants.TEMP_LOCAL_DATA_PATH = Path.Combine(workingDataPath, "Temp");
                 Constants.WORKING_LOCAL_DATA_PATH = workingDataPath;

@@ -348,7 +348,7 @@ namespace CalnoMex.Shell
                         // Example: offset 0, chunk 102400, total 1024000 gives 10%. If X-File-Size
                         // was missing, totalSize is 0 and the value comes from float division by
                         // zero.
-                        downloadingResult.FinishPercentage = Math.Min(99, (int)Math.Floor((((float)(offset + chunkSize) / (float)(totalSize)) * 100)));
+                        downloadingResult.FinishPercentage = Math.Min(99, (int)Math.Floor((((float)(offset + chunkSize) / totalSize) * 100)));
                         var remaining = (int)((totalSize - downloadedSize) / Math.Pow(1024, 1) / downloadingResult.DownloadSpeedInKb / 60);
                         // Reports at least one minute while data remains. Integer division by zero
                         // speed throws.
@@ -409,7 +409,7 @@ namespace CalnoMex.Shell
                 return minimumByteSize;
             }
 
-            return (int)chunkSize;
+            return chunkSize;
         }
 
         /// <summary>

@@ -185,7 +185,7 @@ namespace CalnoMex.Shell.ApiService
                 FunctionName = "onRefreshedToken",
             };
 
-            ((BelnoTra.Hybrid.Bridge.BridgeController)ShellHelper.CurrentHybridBridgeServer).ExecuteJavascript(communicationObject.GenerateScript(refreshToken, accessToken));
+            ShellHelper.CurrentHybridBridgeServer.ExecuteJavascript(communicationObject.GenerateScript(refreshToken, accessToken));
         }
 
         private static AsyncRetryPolicy ApplyTimeoutPolicy()

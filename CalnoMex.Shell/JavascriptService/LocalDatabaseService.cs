@@ -191,9 +191,7 @@ namespace CalnoMex.Shell.JavascriptService
 
                 if (ImplementationKernel.Kernel.Get<ILocalDatabase>().HasConnection())
                 {
-                    // The cast throws if GetList does not return a List<object>, which comes back
-                    // as a failed result.
-                    var list = (List<object>)ImplementationKernel.Kernel.Get<ILocalDatabase>().GetList(query);
+                    var list = ImplementationKernel.Kernel.Get<ILocalDatabase>().GetList(query);
                     return ReturnResult(list);
                 }
 

@@ -287,7 +287,7 @@ namespace CalnoMex.Shell.JavascriptService
                             }
                             else
                             {
-                                ((BridgeController)ShellHelper.CurrentHybridBridgeServer).ExecuteJavascript($"updatePercentage({downloadingResult.FinishPercentage});");
+                                ShellHelper.CurrentHybridBridgeServer.ExecuteJavascript($"updatePercentage({downloadingResult.FinishPercentage});");
                             }
                         }, cancellationTokenSource.Token, (httpResponse) =>
                         {
@@ -545,7 +545,7 @@ namespace CalnoMex.Shell.JavascriptService
 
                 ImplementationKernel.Kernel.Get<IMainThread>().BeginInvokeOnMainThread(() =>
                 {
-                    ShellHelper.CurrentHybridBridgeServer.OpenUrl($"{((BridgeController)ShellHelper.CurrentHybridBridgeServer).Protocol}/installer.html");
+                    ShellHelper.CurrentHybridBridgeServer.OpenUrl($"{ShellHelper.CurrentHybridBridgeServer.Protocol}/installer.html");
                 });
                 return ReturnResult(true);
             });

@@ -54,7 +54,7 @@ namespace CalnoMex.Shell.Model
 				var newData = new List<object>() { ShellName, FunctionName };
 				// Each argument becomes a single-quoted JSON string literal, so quotes inside
 				// values cannot break out of the call.
-				newData.AddRange(parameters.Select(p => (object)ToScriptString(p)));
+				newData.AddRange(parameters.Select(p => ToScriptString(p)));
 
 				var finalScript = 
 					string.Format(@"

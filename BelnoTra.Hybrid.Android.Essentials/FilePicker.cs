@@ -3,6 +3,7 @@ using Android.Content;
 using Android.Net;
 using BelnoTra.Hybrid;
 using BelnoTra.Hybrid.Essentials;
+using Ninject;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -51,7 +52,7 @@ namespace BelnoTra.Hybrid.Android.Essentials
         public async Task<bool> BrowseAndSaveFile(string filePath)
         {
             browseAndSaveFileTaskCompletionSource = new TaskCompletionSource<bool>();
-            Ninject.ResolutionExtensions.Get<IMainThread>(ImplementationKernel.Kernel).BeginInvokeOnMainThread(() =>
+            ImplementationKernel.Kernel.Get<IMainThread>().BeginInvokeOnMainThread(() =>
             {
                 this.filePath = filePath;
                 var intent = new Intent(Intent.ActionCreateDocument);

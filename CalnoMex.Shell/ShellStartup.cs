@@ -52,7 +52,7 @@ namespace CalnoMex.Shell
                 if (!isInstallerViewOnly)
                 {
                     Version previousShellVersion = new Version();
-                    // A failed parse leaves the version null, and the CompareTo on line 597 would
+                    // A failed parse leaves the version null, and the CompareTo below would
                     // then throw. Parsing that succeeds keeps the stored values.
                     Version.TryParse(ShellHelper.GetPreviousShellVersion(), out previousShellVersion);
                     var currentShellInfo = ImplementationKernel.Kernel.Get<IHybridApp>().GetShellInfo();

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Threading;
-using BelnoTra.Hybrid.Bridge;
 using CalnoMex.Shell.ApiService;
 using CalnoMex.Shell.Model;
 
@@ -113,7 +112,7 @@ namespace CalnoMex.Shell.JavascriptService
 
         private static void ReportProgress(int percentage)
         {
-            ((BridgeController)ShellHelper.CurrentHybridBridgeServer).ExecuteJavascript($"updatePercentage({percentage});");
+            ShellHelper.CurrentHybridBridgeServer.ExecuteJavascript($"updatePercentage({percentage});");
         }
     }
 }

@@ -76,17 +76,17 @@ namespace BelnoTra.Hybrid.Android.Essentials
 
         public void ShowMessageBox(string title, string message)
         {
-            AlertDialog.Builder d = new AlertDialog.Builder(BaseApp.GetInstance().GetCurrentActivity());
+            AlertDialog.Builder builder = new AlertDialog.Builder(BaseApp.GetInstance().GetCurrentActivity());
             // Declared before the delegate so the OK handler can capture it. It is assigned by
             // Create before any click can happen.
             AlertDialog dialog = null;
-            d.SetTitle(title);
-            d.SetMessage(message);
-            d.SetPositiveButton("OK", delegate (object senderAlert, DialogClickEventArgs args)
+            builder.SetTitle(title);
+            builder.SetMessage(message);
+            builder.SetPositiveButton("OK", delegate (object senderAlert, DialogClickEventArgs args)
             {
                 dialog.Dismiss();
             });
-            dialog = d.Create();
+            dialog = builder.Create();
             dialog.Show();
         }
 
@@ -97,16 +97,16 @@ namespace BelnoTra.Hybrid.Android.Essentials
         public Task<bool> ShowConfirm(string title, string message, string okKeyText,string cancelKeyText)
         {
             confirmCompletionSource = new TaskCompletionSource<bool>();
-            AlertDialog.Builder d = new AlertDialog.Builder(BaseApp.GetInstance().GetCurrentActivity());
-            d.SetTitle(title);
-            d.SetMessage(message);
-            d.SetPositiveButton(okKeyText, delegate (object senderAlert, DialogClickEventArgs args) {
+            AlertDialog.Builder builder = new AlertDialog.Builder(BaseApp.GetInstance().GetCurrentActivity());
+            builder.SetTitle(title);
+            builder.SetMessage(message);
+            builder.SetPositiveButton(okKeyText, delegate (object senderAlert, DialogClickEventArgs args) {
                 confirmCompletionSource.SetResult(true);
             });
-            d.SetNegativeButton(cancelKeyText, delegate (object senderAlert, DialogClickEventArgs args) {
+            builder.SetNegativeButton(cancelKeyText, delegate (object senderAlert, DialogClickEventArgs args) {
                 confirmCompletionSource.SetResult(false);
             });
-            d.Show();
+            builder.Show();
             return confirmCompletionSource.Task;
         }
     }

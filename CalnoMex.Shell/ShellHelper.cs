@@ -480,15 +480,15 @@ namespace CalnoMex.Shell
 
                 if (File.Exists(fileOrFolder))
                 {
-                    var f = new FileInfo(fileOrFolder);
+                    var fileInfo = new FileInfo(fileOrFolder);
                     uploadingResult.Files.Add(new UploadingFileInfo
                     {
                         Path = fileOrFolder,
                         UploadFolderPath = string.Empty,
                         UploadFileName = Path.GetFileName(fileOrFolder),
-                        Size = f.Length
+                        Size = fileInfo.Length
                     });
-                    uploadingResult.TotalSize += f.Length;
+                    uploadingResult.TotalSize += fileInfo.Length;
                 }
                 else if (Directory.Exists(fileOrFolder))
                 {
